@@ -630,4 +630,37 @@ namespace TorleZa
             Stop();
         }
     }
+
+    /// <summary>
+    /// One computer of the logged-in account, as FetchMyAccountDevices reads it from the cloud.
+    /// </summary>
+    public class CloudDeviceItem
+    {
+        public string DeskId { get; set; }
+        public string NormId { get; set; }
+        public string Name { get; set; }
+        public string Os { get; set; }
+        public string Gpu { get; set; }
+        public long LastSeenMs { get; set; }
+        public string LanUrl { get; set; }
+        public string WanUrl { get; set; }
+        public string EdgeUrl { get; set; }
+        /// <summary>Seen within the 75 s after which RequestRemoteSession calls a computer offline.</summary>
+        public bool IsOnline { get { return CloudBrokerService.NowMs() - LastSeenMs <= 75000; } }
+    }
+
+    /// <summary>
+    /// Outcome of RequestRemoteSession: an error, a password request, or the ticket and the
+    /// fastest reachable base URL of the remote host.
+    /// </summary>
+    public class OutgoingConnectResult
+    {
+        public bool Ok { get; set; }
+        public string Error { get; set; }
+        public bool NeedsPassword { get; set; }
+        public string HostName { get; set; }
+        public string DeskId { get; set; }
+        public string Ticket { get; set; }
+        public string BestBaseUrl { get; set; }
+    }
 }

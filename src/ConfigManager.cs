@@ -198,9 +198,9 @@ namespace TorleZa
 
         public void SetPassword(string newPassword, bool keepLocalPinDisplay)
         {
-            // The 4-character minimum is checked before trimming, and the trimmed value is hashed.
+            // The 4-character minimum applies to the trimmed value, which is the one hashed.
             // VerifyPassword trims candidates the same way.
-            if (string.IsNullOrWhiteSpace(newPassword) || newPassword.Length < 4) throw new ArgumentException("A senha/PIN deve ter pelo menos 4 caracteres.");
+            if (string.IsNullOrWhiteSpace(newPassword) || newPassword.Trim().Length < 4) throw new ArgumentException("A senha/PIN deve ter pelo menos 4 caracteres.");
             SetPasswordInternal(newPassword.Trim(), keepLocalPinDisplay);
             Save();
             AddAudit("SECURITY", "PIN/Senha de acesso pessoal atualizado no PC.");

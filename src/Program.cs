@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Shapes;
 
 namespace TorleZa
 {
@@ -144,23 +143,33 @@ namespace TorleZa
                     }
                     else
                     {
-                        System.Windows.Forms.Application.EnableVisualStyles();
-                        System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-
-                        var app = new System.Windows.Application();
-                        // Closing the window does not end the app, which allows minimizing to the
-                        // tray. An explicit Shutdown is required.
-                        app.ShutdownMode = ShutdownMode.OnExplicitShutdown;
-
-                        ModernDashboardWindow window = new ModernDashboardWindow(config, server, tunnel, broker, exeLocation, startMinimized);
-                        // The dispatcher is attached before Run, so UI interaction has a thread to
-                        // marshal onto once the window is live.
-                        interaction.AttachDispatcher(window.Dispatcher);
-
-                        app.Run(window);
+                        RunDashboard(config, server, tunnel, broker, interaction, exeLocation, startMinimized);
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// WPF types stay in this method, so runtimes without PresentationFramework can still run
+        /// Main for headless and self-test starts.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void RunDashboard(ConfigManager config, WebServer server, TunnelService tunnel, CloudBrokerService broker, UiInteractionService interaction, string exeLocation, bool startMinimized)
+        {
+            System.Windows.Forms.Application.EnableVisualStyles();
+            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+
+            var app = new System.Windows.Application();
+            // Closing the window does not end the app, which allows minimizing to the
+            // tray. An explicit Shutdown is required.
+            app.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+
+            ModernDashboardWindow window = new ModernDashboardWindow(config, server, tunnel, broker, exeLocation, startMinimized);
+            // The dispatcher is attached before Run, so UI interaction has a thread to
+            // marshal onto once the window is live.
+            interaction.AttachDispatcher(window.Dispatcher);
+
+            app.Run(window);
         }
     }
 }
