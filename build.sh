@@ -27,5 +27,8 @@ if [ "${1:-}" = "test" ]; then
     export TALNETIX_CLOUD_URL="${TALNETIX_CLOUD_URL:-http://127.0.0.1:19901}"
     export XDG_DATA_HOME="$B/data"
     runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
-    xvfb-run -a -s "-screen 0 1280x800x24" mono "$runner" "$B/tests/TalneTix.Tests.dll" -parallel none "${@:2}"
+    # -noshadow: shadow copies of TalneTix.exe would lack the native stand-ins laid beside it.
+    # The tests run in a network namespace of their own with only loopback up, so the host's
+    # LAN address is 127.0.0.1 and nothing the code names outside this machine is reached.
+    unshare --net sh -c 'ip link set lo up && exec "$@"' sh xvfb-run -a -s "-screen 0 1280x800x24" mono "$runner" "$B/tests/TalneTix.Tests.dll" -parallel none -noshadow "${@:2}"
 fi

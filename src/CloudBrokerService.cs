@@ -11,7 +11,8 @@ namespace TorleZa
 {
     public class CloudBrokerService : IDisposable
     {
-        public const string DbBaseUrl = "https://realtime-db.example";
+        // Setting: TALNETIX_CLOUD_URL points the broker at another database (e.g. a stand-in on this machine).
+        public static readonly string DbBaseUrl = Environment.GetEnvironmentVariable("TALNETIX_CLOUD_URL") ?? "https://realtime-db.example";
 
         private readonly ConfigManager _config;
         private readonly TunnelService _tunnel;

@@ -131,10 +131,18 @@ namespace TorleZa
             string uptimeStr = string.Format("{0}d {1:D2}h {2:D2}m", uptimeSpan.Days, uptimeSpan.Hours, uptimeSpan.Minutes);
 
             // Status da Bateria e Volume
-            PowerStatus pwr = SystemInformation.PowerStatus;
-            int battPct = (int)Math.Round(pwr.BatteryLifePercent * 100);
-            if (battPct > 100 || battPct < 0) battPct = 100;
-            bool charging = pwr.PowerLineStatus == PowerLineStatus.Online;
+            // Where the runtime has no power status (Mono's WinForms throws), it reads as a desktop
+            // on mains power, as Windows reports one without a battery.
+            int battPct = 100;
+            bool charging = true;
+            try
+            {
+                PowerStatus pwr = SystemInformation.PowerStatus;
+                battPct = (int)Math.Round(pwr.BatteryLifePercent * 100);
+                if (battPct > 100 || battPct < 0) battPct = 100;
+                charging = pwr.PowerLineStatus == PowerLineStatus.Online;
+            }
+            catch { }
 
             int volPct = 50;
             bool isMuted = false;

@@ -16,6 +16,9 @@ namespace TorleZa
     /// </summary>
     public static class UpnpNatMapper
     {
+        // Setting: TALNETIX_SSDP_ENDPOINT ("ip:port") replaces the SSDP multicast endpoint.
+        private static readonly string SsdpEndpoint = Environment.GetEnvironmentVariable("TALNETIX_SSDP_ENDPOINT") ?? "239.255.255.250:1900";
+
         /// <summary>Returns http://publicIp:port if a mapping was created, null otherwise.</summary>
         public static string TryMapDirectEndpoint(int localPort, string localLanIp)
         {
@@ -83,12 +86,12 @@ namespace TorleZa
                 udp.Client.ReceiveTimeout = 1200;
                 string req =
                     "M-SEARCH * HTTP/1.1\r\n" +
-                    "HOST: 239.255.255.250:1900\r\n" +
+                    "HOST: " + SsdpEndpoint + "\r\n" +
                     "ST: urn:schemas-upnp-org:device:InternetGatewayDevice:1\r\n" +
                     "MAN: \"ssdp:discover\"\r\n" +
                     "MX: 1\r\n\r\n";
                 byte[] data = Encoding.ASCII.GetBytes(req);
-                IPEndPoint mcast = new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900);
+                IPEndPoint mcast = new IPEndPoint(IPAddress.Parse(SsdpEndpoint.Split(':')[0]), int.Parse(SsdpEndpoint.Split(':')[1]));
                 udp.Send(data, data.Length, mcast);
                 IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
                 byte[] resp = udp.Receive(ref from);

@@ -1,4 +1,7 @@
+using System.Collections.Generic;
+using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using TorleZa;
 using Xunit;
 
@@ -7,20 +10,100 @@ namespace TalneTix.Tests
     public class ProgramTests
     {
         [Fact]
-        public void HeadlessStartPrintsReadyAndServesHttp()
+        public void SelfTestPassesStepsOneToTenAndStopsAtTheLeaseVector()
+        {
+            // Self-test keeps its config.json beside the exe.
+            string cfg = Path.Combine(TestEnv.AppDir, "config.json");
+            bool had = File.Exists(cfg);
+            StringBuilder output = new StringBuilder();
+            using (var p = TestEnv.StartProgram("--selftest", null, out _, output, 120000))
+            {
+                try
+                {
+                    Assert.True(p.HasExited, output.ToString());
+                    p.WaitForExit(); // stderr read to its end
+                    string text = output.ToString();
+                    for (int i = 1; i <= 10; i++) Assert.True(text.Contains("[PASS] " + i.ToString("00") + "."), text);
+                    Assert.Contains("ASSERTION FAILED: Valid RSA-2048 authority signature rejected!", text);
+                    Assert.DoesNotContain("[PASS] 11.", text);
+                    Assert.NotEqual(0, p.ExitCode);
+                }
+                finally
+                {
+                    if (!p.HasExited) p.Kill();
+                    if (!had) File.Delete(cfg);
+                }
+            }
+        }
+
+        [Fact]
+        public void HeadlessServesHttpAndDiscoveryAndEndsOnCtrlC()
         {
             int port = TestEnv.FreePort();
+            string data = TestEnv.TempDir();
+            // The child's own data folder, its config moving discovery to a free port.
+            ConfigManager config = new ConfigManager(Directory.CreateDirectory(Path.Combine(data, "TalneTix")).FullName);
+            config.Data.DiscoveryPort = DiscoveryTests.FreeUdpPort();
+            config.Save();
             StringBuilder output = new StringBuilder();
-            using (var p = TestEnv.StartProgram("--headless --port " + port, "TALNETIX_READY", out string ready, output))
+            var env = new Dictionary<string, string> { { "XDG_DATA_HOME", data } };
+            using (var p = TestEnv.StartProgram("--headless --port " + port, "TALNETIX_READY", out string ready, output, 60000, null, env, true))
             {
                 try
                 {
                     Assert.True(ready != null, output.ToString());
-                    Assert.Contains("port=" + port, ready);
+                    // Answer as a terminal the cursor query Mono sends when Ctrl+C is hooked (it
+                    // waits up to 1 s for it, swallowing keys).
+                    p.StandardInput.Write("\x1b[1;1R");
+                    p.StandardInput.Flush();
+                    Assert.Equal("TALNETIX_READY port=" + port + " deskId=" + config.Data.DeskId + " pair=" + config.ActivePairCode, ready.Trim());
                     TestEnv.Http("GET", "http://127.0.0.1:" + port + "/api/public-info", null, out int status);
                     Assert.Equal(200, status);
+                    var host = TestEnv.Json.Deserialize<Dictionary<string, object>>(DiscoveryTests.Ask(config.Data.DiscoveryPort, "TALNETIX_DISCOVER"));
+                    Assert.Equal(config.Data.DeskId, host["deskId"]);
+                    Assert.Equal(port, host["port"]);
+
+                    p.StandardInput.Write("\x03");
+                    p.StandardInput.Flush();
+                    Assert.True(p.WaitForExit(15000), "Ctrl+C não encerrou o host:\n" + output);
+                    Assert.Equal(0, p.ExitCode);
                 }
-                finally { p.Kill(); }
+                finally { if (!p.HasExited) p.Kill(); }
+            }
+        }
+
+        [Fact]
+        public void HeadlessCopiesTheLegacyConfigOnlyOnce()
+        {
+            string legacy = Path.Combine(TestEnv.AppDir, "config.json");
+            string saved = File.Exists(legacy) ? File.ReadAllText(legacy) : null;
+            var env = new Dictionary<string, string> { { "XDG_DATA_HOME", TestEnv.TempDir() } };
+            try
+            {
+                string[] first = RunWithNewLegacy(legacy, env);
+                Assert.Equal(first[0], first[1]);
+                // The data folder has its config now: a changed legacy file is not copied again.
+                Assert.Equal(first[0], RunWithNewLegacy(legacy, env)[1]);
+            }
+            finally
+            {
+                if (saved == null) File.Delete(legacy); else File.WriteAllText(legacy, saved);
+            }
+        }
+
+        /// <summary>Writes a new legacy config, starts the host: its desk id, then the host's.</summary>
+        private static string[] RunWithNewLegacy(string legacy, Dictionary<string, string> env)
+        {
+            ConfigManager old = TestEnv.NewConfig();
+            old.Data.DiscoveryPort = DiscoveryTests.FreeUdpPort();
+            old.Save();
+            File.Copy(old.ConfigPath, legacy, true);
+            StringBuilder output = new StringBuilder();
+            using (var p = TestEnv.StartProgram("--headless --port " + TestEnv.FreePort(), "TALNETIX_READY", out string ready, output, 60000, null, env))
+            {
+                if (!p.HasExited) p.Kill();
+                Assert.True(ready != null, output.ToString());
+                return new[] { old.Data.DeskId, Regex.Match(ready, "deskId=(.*) pair=").Groups[1].Value };
             }
         }
     }

@@ -93,12 +93,17 @@ namespace TalneTix.Tests
         }
 
         /// <summary>
-        /// Runs the program itself (`mono TalneTix.exe args`) and waits for the line that starts
-        /// with readyPrefix (null waits for exit). The caller kills it.
+        /// Runs the program itself (`mono TalneTix.exe args`), or the stand-in of stubs/ named by
+        /// stub (`mono <build>/stubs/STUB.exe args`), and waits for the line that starts with
+        /// readyPrefix (null waits for exit). The caller kills it. env adds to the child's
+        /// environment. tty runs it on a terminal (script(1)): only there does Mono hand Ctrl+C,
+        /// a "\x03" written to its stdin, to Console.CancelKeyPress.
         /// </summary>
-        public static Process StartProgram(string args, string readyPrefix, out string readyLine, StringBuilder output = null, int timeoutMs = 60000)
+        public static Process StartProgram(string args, string readyPrefix, out string readyLine, StringBuilder output = null, int timeoutMs = 60000, string stub = null, Dictionary<string, string> env = null, bool tty = false)
         {
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + ExePath + "\" " + args)
+            // Stand-ins sit in <build>/stubs beside <build>/tests; CodeBase is the test dll's place before shadow copying.
+            string exe = stub == null ? ExePath : Path.Combine(Path.GetDirectoryName(new Uri(typeof(TestEnv).Assembly.CodeBase).LocalPath), "..", "stubs", stub + ".exe");
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -106,6 +111,8 @@ namespace TalneTix.Tests
                 RedirectStandardInput = true,
                 WorkingDirectory = AppDir
             };
+            if (tty) { psi.FileName = "script"; psi.Arguments = "-qfec \"mono '" + exe + "' " + args + "\" /dev/null"; psi.EnvironmentVariables["TERM"] = "xterm"; }
+            if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
             Process p = Process.Start(psi);
             string found = null;
             var ready = new System.Threading.ManualResetEvent(false);

@@ -21,6 +21,7 @@ namespace TalneTix.Tests
         public TestHost(bool gateSelfTest = true, bool listen = true)
         {
             TestEnv.EnsurePlugin();
+            ResourceLoader.EnsureRuntimeDirectory();
             Config = TestEnv.NewConfig(TestEnv.FreePort());
             Gate = LicenseGateService.Initialize(Config, TestEnv.ExePath, gateSelfTest);
             Sys = new SystemServices(Config);

@@ -1,0 +1,44 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using TorleZa;
+using Xunit;
+
+namespace TalneTix.Tests
+{
+    /// <summary>TunnelService with the cloudflared stand-in found through the ';' PATH entry.</summary>
+    public class TunnelTests
+    {
+        [Fact]
+        public void TunnelReportsUrlRestartsWhenKilledAndStops()
+        {
+            // StartTunnel's UPnP probe must go to this machine, not to the SSDP multicast address.
+            Assert.False(string.IsNullOrEmpty(Environment.GetEnvironmentVariable("TALNETIX_SSDP_ENDPOINT")));
+            ConfigManager config = TestEnv.NewConfig(TestEnv.FreePort());
+            string url = "https://talnetix-standin-" + config.Data.Port + ".trycloudflare.com";
+            FieldInfo procField = typeof(TunnelService).GetField("_tunnelProc", BindingFlags.NonPublic | BindingFlags.Instance);
+            TunnelService tunnel = new TunnelService(config);
+            try
+            {
+                tunnel.StartTunnel();
+                Assert.Equal(url, tunnel.EnsurePublicUrlReady(5000));
+                Assert.StartsWith("Online", tunnel.StatusText);
+
+                Process first = (Process)procField.GetValue(tunnel);
+                int firstPid = first.Id;
+                first.Kill();
+                Assert.True(SpinWait.SpinUntil(() => tunnel.PublicUrl == "", 3000));
+                Assert.True(SpinWait.SpinUntil(() => tunnel.PublicUrl == url, 6000));
+                int pid = ((Process)procField.GetValue(tunnel)).Id;
+                Assert.NotEqual(firstPid, pid);
+
+                tunnel.StopTunnel();
+                Assert.False(tunnel.IsRunning);
+                Assert.True(SpinWait.SpinUntil(() => !File.Exists("/proc/" + pid + "/cmdline") || File.ReadAllText("/proc/" + pid + "/cmdline") == "", 3000));
+            }
+            finally { tunnel.StopTunnel(); }
+        }
+    }
+}
