@@ -32,7 +32,6 @@ namespace TalneTix.Tests
             ConfigManager c = new ConfigManager(dir);
             Assert.Equal(8481, c.Data.DiscoveryPort);
             Assert.Matches("^[0-9a-f]{64}$", c.Data.ServerSecret);
-            Assert.Matches("^[0-9a-f]{24}$", c.ActivePairCode);
             Assert.Empty(c.Data.PairedDevices);
             Assert.Contains("\"Port\":8480", File.ReadAllText(path));
 

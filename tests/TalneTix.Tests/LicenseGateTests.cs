@@ -16,14 +16,15 @@ namespace TalneTix.Tests
                 config.Data.AccountVaultId = "vault01";
             }
             config.Data.CachedLeasePayload = cachedLease;
-            config.Data.CachedLeaseSig = Convert.ToBase64String(new byte[256]);
+            config.Data.CachedLeaseSig = ZeroSig;
             return LicenseGateService.Initialize(config, TestEnv.ExePath, selfTest);
         }
 
+        private static readonly string ZeroSig = Convert.ToBase64String(new byte[256]);
         private const string Lease = "v1|ACTIVE_PRO|1|pro|ana@test.example||n|2.4.0|2.4.1||1|4102444800";
 
         [Fact]
-        public void ConnectionGateRefusesWithoutAccountOrVerifiedLease()
+        public void GateRefusesWithoutAccountOrVerifiedLease()
         {
             string reason;
             using (var gate = Gate(out _, false, true)) Assert.True(gate.AllowConnections(out reason));
@@ -31,6 +32,8 @@ namespace TalneTix.Tests
             {
                 Assert.False(gate.AllowConnections(out reason));
                 Assert.Contains("Conta gratuita obrigatória", reason);
+                Assert.False(gate.ActivateLicenseKey("DXO-AAAA-BBBB-CCCC-DDDD", out reason));
+                Assert.Contains("Entre na sua conta", reason);
             }
             // A cached lease whose signature does not verify is ignored.
             using (var gate = Gate(out _, true, false, Lease))
@@ -42,18 +45,12 @@ namespace TalneTix.Tests
         }
 
         [Fact]
-        public void KeyActivationRefusesShortKeysNoAccountAndNoServer()
+        public void KeyActivationRefusesShortKeysAndWithoutServer()
         {
-            string msg;
-            using (var gate = Gate(out _, false))
-            {
-                Assert.False(gate.ActivateLicenseKey(" dxo-12 ", out msg));
-                Assert.Contains("Digite uma chave válida", msg);
-                Assert.False(gate.ActivateLicenseKey("DXO-AAAA-BBBB-CCCC-DDDD", out msg));
-                Assert.Contains("Entre na sua conta", msg);
-            }
             using (var gate = Gate(out ConfigManager config, true))
             {
+                Assert.False(gate.ActivateLicenseKey(" dxo-12 ", out string msg));
+                Assert.Contains("Digite uma chave válida", msg);
                 Assert.False(gate.ActivateLicenseKey("DXO-AAAA-BBBB-CCCC-DDDD", out msg));
                 Assert.Contains("Sem conexão", msg);
                 Assert.Equal("", config.Data.LicenseKey);
@@ -63,13 +60,11 @@ namespace TalneTix.Tests
         [Fact]
         public void LeaseValidationRejectsEmptyMalformedAndForgedSignatures()
         {
-            byte[] forged = new byte[256];
-            new Random(7).NextBytes(forged);
             using (var gate = Gate(out _, true))
             {
                 Assert.False(gate.TryValidateLease("", "", null, out ParsedAuthorityLease lease));
                 Assert.False(gate.TryValidateLease(Lease, "não é base64", null, out lease));
-                Assert.False(gate.TryValidateLease(Lease, Convert.ToBase64String(forged), null, out lease));
+                Assert.False(gate.TryValidateLease(Lease, ZeroSig, null, out lease));
                 Assert.Null(lease);
             }
         }

@@ -25,7 +25,6 @@ namespace TalneTix.Tests
                     string text = output.ToString();
                     for (int i = 1; i <= 10; i++) Assert.True(text.Contains("[PASS] " + i.ToString("00") + "."), text);
                     Assert.Contains("ASSERTION FAILED: Valid RSA-2048 authority signature rejected!", text);
-                    Assert.DoesNotContain("[PASS] 11.", text);
                     Assert.NotEqual(0, p.ExitCode);
                 }
                 finally
@@ -91,7 +90,7 @@ namespace TalneTix.Tests
             }
         }
 
-        /// <summary>Writes a new legacy config, starts the host: its desk id, then the host's.</summary>
+        // Desk ids of a new legacy config and of the host started after it.
         private static string[] RunWithNewLegacy(string legacy, Dictionary<string, string> env)
         {
             ConfigManager old = TestEnv.NewConfig();

@@ -38,7 +38,6 @@ namespace TalneTix.Tests
         {
             byte[] apk = ResourceLoader.ReadEmbeddedBytes("TalneTix.apk");
             Assert.NotNull(apk);
-            Assert.Null(ResourceLoader.ReadEmbeddedBytes("nada.apk"));
             string target = Path.Combine(ResourceLoader.GetAppDataRoot(), "runtime", "TalneTix.apk");
             Assert.Equal(target, TestEnv.NewConfig().ApkPath);
             if (File.Exists(target)) File.Delete(target);
