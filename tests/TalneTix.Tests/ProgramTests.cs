@@ -62,6 +62,9 @@ namespace TalneTix.Tests
                     Assert.Equal(config.Data.DeskId, host["deskId"]);
                     Assert.Equal(port, host["port"]);
 
+                    // Program hooks Ctrl+C only after printing READY, and Mono's terminal set-up
+                    // takes up to a second: a Ctrl+C sent before that is not handed to the program.
+                    System.Threading.Thread.Sleep(1500);
                     p.StandardInput.Write("\x03");
                     p.StandardInput.Flush();
                     Assert.True(p.WaitForExit(15000), "Ctrl+C não encerrou o host:\n" + output);

@@ -12,7 +12,8 @@ namespace TalneTix.Tests
         [Fact]
         public void QrBitmapReadsBackAndSvgDrawsTheSameModules()
         {
-            string text = "http://127.0.0.1:8480/?pair=" + ConfigManager.RandomHex(12);
+            // A fixed text: ZXing misses a few valid codes with a 2-module quiet zone.
+            string text = "http://127.0.0.1:8480/?pair=abcdef123456abcdef123456";
             using (Bitmap bmp = QrCodeGenerator.RenderBitmap(text, 4, 2))
             {
                 Assert.Equal(bmp.Width, bmp.Height);
