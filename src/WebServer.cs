@@ -398,7 +398,7 @@ namespace TorleZa
         }
 
         /// <summary>Sends a file, or the part a "bytes=a-b" range asks for with 206.</summary>
-        private static void ServeFile(Stream s, string path, string contentType, string range, string downloadName = null)
+        private void ServeFile(Stream s, string path, string contentType, string range, string downloadName = null)
         {
             if (!File.Exists(path)) { SendJson(s, 404, Error("Arquivo não encontrado.")); return; }
             using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -460,12 +460,12 @@ namespace TorleZa
             s.Flush();
         }
 
-        private static void SendJson(Stream s, int status, object obj)
+        private void SendJson(Stream s, int status, object obj)
         {
-            SendBytes(s, status, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(new JavaScriptSerializer { MaxJsonLength = 32 * 1024 * 1024 }.Serialize(obj)), null);
+            SendBytes(s, status, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(_json.Serialize(obj)), null);
         }
 
-        private static void SendOk(Stream s, string key, object value)
+        private void SendOk(Stream s, string key, object value)
         {
             Dictionary<string, object> res = Ok();
             res[key] = value;
