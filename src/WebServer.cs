@@ -333,7 +333,7 @@ namespace TorleZa
             string token = Get(body, "deviceToken") as string, pairCode = Get(body, "pairCode") as string;
             string name = (Get(body, "deviceName") as string ?? "").Trim();
             if (name.Length == 0) name = "Celular";
-            bool remember = Get(body, "remember") is bool && (bool)Get(body, "remember");
+            bool remember = Get(body, "remember") as bool? == true;
 
             PairedDevice device = null;
             string via, fail = null;
@@ -593,13 +593,13 @@ namespace TorleZa
                     else _ui.MouseButton(_streamer.ActiveMonitorIndex, x, y, Get(m, "b") as string ?? "left", a == "down");
                     break;
                 case "key":
-                    if (d.AllowInput) _ui.Key(Int(m, "vk", 0), Get(m, "down") is bool && (bool)Get(m, "down"));
+                    if (d.AllowInput) _ui.Key(Int(m, "vk", 0), Get(m, "down") as bool? == true);
                     break;
                 case "audio":
-                    SetAudio(session, d.AllowAudio && Get(m, "on") is bool && (bool)Get(m, "on"));
+                    SetAudio(session, d.AllowAudio && Get(m, "on") as bool? == true);
                     break;
                 case "volume":
-                    if (d.AllowAudio) AudioBridge.SetVolume(Int(m, "v", 50), Get(m, "mute") is bool && (bool)Get(m, "mute") ? 1 : 0);
+                    if (d.AllowAudio) AudioBridge.SetVolume(Int(m, "v", 50), Get(m, "mute") as bool? == true ? 1 : 0);
                     break;
             }
         }
