@@ -49,9 +49,10 @@ namespace TorleZa
             _inboxThread = new Thread(InboxPollLoop) { IsBackground = true, Name = "TalneTixCloudInbox" };
             _inboxThread.Start();
 
+            // Only while running: the tunnel stopping after Stop must not bring the host back online.
             _tunnel.OnStatusChanged += () =>
             {
-                ThreadPool.QueueUserWorkItem(_ => PublishPresenceNow(true));
+                if (_running) ThreadPool.QueueUserWorkItem(_ => PublishPresenceNow(true));
             };
         }
 

@@ -46,7 +46,9 @@ namespace TorleZa
             // A known URL is returned without touching the tunnel. If no URL arrives within
             // maxWaitMs, the result is empty.
             if (!string.IsNullOrEmpty(PublicUrl)) return PublicUrl;
-            if (!IsRunning) StartTunnel();
+            // A started tunnel whose process is still starting or restarting has its worker; a
+            // second StartTunnel would run two workers.
+            if (!_active) StartTunnel();
             _urlReadyEvent.WaitOne(maxWaitMs);
             return PublicUrl;
         }

@@ -150,6 +150,10 @@ namespace TalneTix.Tests
                 Assert.InRange(CloudBrokerService.NowMs() - Convert.ToInt64(dir["lastSeenMs"]), 0, 10000);
                 h.Broker.Stop();
                 Assert.Equal(0L, Convert.ToInt64(DbGet("directory/" + h.NormId)["lastSeenMs"]));
+                // Program disposes the tunnel after the broker: its status change keeps it offline.
+                h.Tunnel.StopTunnel();
+                Thread.Sleep(1000);
+                Assert.Equal(0L, Convert.ToInt64(DbGet("directory/" + h.NormId)["lastSeenMs"]));
             }
         }
 

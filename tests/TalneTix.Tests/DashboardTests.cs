@@ -23,6 +23,8 @@ namespace TalneTix.Tests
             using (var ws = new ClientWebSocket())
             {
                 await ws.ConnectAsync(new Uri("ws://127.0.0.1:" + host.Config.Data.Port + "/ws?ticket=" + host.Ticket()), CancellationToken.None);
+                // The host lists the session before its hello.
+                await ws.ReceiveAsync(new ArraySegment<byte>(new byte[1 << 16]), CancellationToken.None);
                 Assert.Single(host.Server.Sessions);
 
                 bool opened = false;

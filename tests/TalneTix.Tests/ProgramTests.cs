@@ -51,10 +51,6 @@ namespace TalneTix.Tests
                 try
                 {
                     Assert.True(ready != null, output.ToString());
-                    // Answer as a terminal the cursor query Mono sends when Ctrl+C is hooked (it
-                    // waits up to 1 s for it, swallowing keys).
-                    p.StandardInput.Write("\x1b[1;1R");
-                    p.StandardInput.Flush();
                     Assert.Equal("TALNETIX_READY port=" + port + " deskId=" + config.Data.DeskId + " pair=" + config.ActivePairCode, ready.Trim());
                     TestEnv.Http("GET", "http://127.0.0.1:" + port + "/api/public-info", null, out int status);
                     Assert.Equal(200, status);
@@ -62,9 +58,13 @@ namespace TalneTix.Tests
                     Assert.Equal(config.Data.DeskId, host["deskId"]);
                     Assert.Equal(port, host["port"]);
 
-                    // Program hooks Ctrl+C only after printing READY, and Mono's terminal set-up
-                    // takes up to a second: a Ctrl+C sent before that is not handed to the program.
-                    System.Threading.Thread.Sleep(1500);
+                    // Program hooks Ctrl+C only after printing READY: a Ctrl+C sent before the
+                    // host catches SIGINT ends it by the signal. Then answer as a terminal the
+                    // cursor query Mono sends on hooking it (it waits up to 1 s for it).
+                    Assert.True(System.Threading.SpinWait.SpinUntil(() => CatchesSigint(p.Id), 30000), output.ToString());
+                    p.StandardInput.Write("\x1b[1;1R");
+                    p.StandardInput.Flush();
+                    System.Threading.Thread.Sleep(300);
                     p.StandardInput.Write("\x03");
                     p.StandardInput.Flush();
                     Assert.True(p.WaitForExit(15000), "Ctrl+C não encerrou o host:\n" + output);
@@ -72,6 +72,21 @@ namespace TalneTix.Tests
                 }
                 finally { if (!p.HasExited) p.Kill(); }
             }
+        }
+
+        // Whether the mono process under pid (script(1), maybe a shell) has a SIGINT handler.
+        private static bool CatchesSigint(int pid)
+        {
+            try
+            {
+                string status = File.ReadAllText("/proc/" + pid + "/status");
+                if (File.ReadAllText("/proc/" + pid + "/comm").Trim() == "mono")
+                    return (System.Convert.ToUInt64(Regex.Match(status, @"SigCgt:\s*(\w+)").Groups[1].Value, 16) & 2) != 0;
+                foreach (string child in File.ReadAllText("/proc/" + pid + "/task/" + pid + "/children").Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries))
+                    if (CatchesSigint(int.Parse(child))) return true;
+            }
+            catch (IOException) { }
+            return false;
         }
 
         [Fact]

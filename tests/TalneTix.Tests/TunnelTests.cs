@@ -36,7 +36,8 @@ namespace TalneTix.Tests
 
                 tunnel.StopTunnel();
                 Assert.False(tunnel.IsRunning);
-                Assert.True(SpinWait.SpinUntil(() => !File.Exists("/proc/" + pid + "/cmdline") || File.ReadAllText("/proc/" + pid + "/cmdline") == "", 3000));
+                // Gone, or a zombie with an empty command line.
+                Assert.True(SpinWait.SpinUntil(() => { try { return File.ReadAllText("/proc/" + pid + "/cmdline") == ""; } catch (IOException) { return true; } }, 3000));
             }
             finally { tunnel.StopTunnel(); }
         }
