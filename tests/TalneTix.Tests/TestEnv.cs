@@ -96,7 +96,8 @@ namespace TalneTix.Tests
         /// Runs the program itself (`mono TalneTix.exe args`), or the stand-in of stubs/ named by
         /// stub (`mono <build>/stubs/STUB.exe args`), and waits for the line that starts with
         /// readyPrefix (null waits for exit). The caller kills it. env adds to the child's
-        /// environment. tty runs it on a terminal (script(1)): only there does Mono hand Ctrl+C,
+        /// environment. tty runs it on a terminal (script(1), exec so that no shell sits between
+        /// them to die of the SIGINT): only there does Mono hand Ctrl+C,
         /// a "\x03" written to its stdin, to Console.CancelKeyPress.
         /// </summary>
         public static Process StartProgram(string args, string readyPrefix, out string readyLine, StringBuilder output = null, int timeoutMs = 60000, string stub = null, Dictionary<string, string> env = null, bool tty = false)
@@ -111,7 +112,7 @@ namespace TalneTix.Tests
                 RedirectStandardInput = true,
                 WorkingDirectory = AppDir
             };
-            if (tty) { psi.FileName = "script"; psi.Arguments = "-qfec \"mono '" + exe + "' " + args + "\" /dev/null"; psi.EnvironmentVariables["TERM"] = "xterm"; }
+            if (tty) { psi.FileName = "script"; psi.Arguments = "-qfec \"exec mono '" + exe + "' " + args + "\" /dev/null"; psi.EnvironmentVariables["TERM"] = "xterm"; }
             if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
             Process p = Process.Start(psi);
             string found = null;
