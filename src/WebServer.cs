@@ -650,20 +650,25 @@ namespace TorleZa
         /// </summary>
         private void BroadcastFrame(VideoFramePacket pkt)
         {
+            // Built once; only the sequence differs per session, and SendFrame copies it out.
+            byte[] frame = null;
             foreach (ConnectedSession x in Sessions.Values)
             {
                 lock (_streamingIds) if (!_streamingIds.Contains(x.SessionId)) continue;
                 if (!x.Alive || x.LastSentSeq - Interlocked.Read(ref x.LastAckSeq) >= MaxUnackedFrames) continue;
-                byte[] frame = new byte[14 + pkt.JpegBytes.Length];
-                frame[0] = 0x01;
-                PutU16(frame, 1, pkt.FullWidth);
-                PutU16(frame, 3, pkt.FullHeight);
-                PutU16(frame, 5, (int)(pkt.CursorX * 65535));
-                PutU16(frame, 7, (int)(pkt.CursorY * 65535));
+                if (frame == null)
+                {
+                    frame = new byte[14 + pkt.JpegBytes.Length];
+                    frame[0] = 0x01;
+                    PutU16(frame, 1, pkt.FullWidth);
+                    PutU16(frame, 3, pkt.FullHeight);
+                    PutU16(frame, 5, (int)(pkt.CursorX * 65535));
+                    PutU16(frame, 7, (int)(pkt.CursorY * 65535));
+                    Buffer.BlockCopy(pkt.JpegBytes, 0, frame, 14, pkt.JpegBytes.Length);
+                }
                 uint seq = (uint)Interlocked.Increment(ref x.LastSentSeq);
                 PutU16(frame, 10, (int)(seq & 0xFFFF));
                 PutU16(frame, 12, (int)(seq >> 16));
-                Buffer.BlockCopy(pkt.JpegBytes, 0, frame, 14, pkt.JpegBytes.Length);
                 SendFrame(x, 0x2, frame);
 
                 x.FramesInWindow++;

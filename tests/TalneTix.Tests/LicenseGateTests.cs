@@ -9,6 +9,7 @@ namespace TalneTix.Tests
     {
         private static LicenseGateService Gate(out ConfigManager config, bool account, bool selfTest = false, string cachedLease = "")
         {
+            TestEnv.EnsurePlugin();
             config = TestEnv.NewConfig();
             if (account)
             {

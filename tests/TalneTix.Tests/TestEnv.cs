@@ -22,12 +22,11 @@ namespace TalneTix.Tests
         public static readonly string AppDir = Path.GetDirectoryName(typeof(ConfigManager).Assembly.Location);
         public static readonly string ExePath = typeof(ConfigManager).Assembly.Location;
 
-        static TestEnv()
+        /// <summary>Loads the native plugin (stand-in beside TalneTix.exe), as Program does at start.</summary>
+        public static void EnsurePlugin()
         {
             AudioBridge.Initialize(AppDir);
         }
-
-        public static void EnsurePlugin() { }
 
         public static int FreePort()
         {
