@@ -11,8 +11,8 @@ dotnet build tests/TalneTix.Tests/TalneTix.Tests.csproj -nologo -v q -c Release 
 dotnet build stubs/CloudDb/CloudDb.csproj -nologo -v q -c Release -o "$B/stubs"
 dotnet build stubs/Router/Router.csproj -nologo -v q -c Release -o "$B/stubs"
 
-# Native stand-ins (Linux only): the plugin, user32 and kernel32's LoadLibraryW, with the
-# dllmap config that Mono reads for TalneTix.exe, laid beside each copy of the exe.
+# Native stand-ins (Linux only): the plugin, user32 and kernel32 (LoadLibraryW, GetTickCount64),
+# with the dllmap config that Mono reads for TalneTix.exe, laid beside each copy of the exe.
 make -s -C stubs/native OUT="$B/native"
 for dir in "$B/app" "$B/tests"; do
     cp "$B"/native/* "$dir/"

@@ -8,6 +8,7 @@ namespace TorleZa
     public static class AudioBridge
     {
         private static int _activeSubscribers = 0;
+        private static bool _captureStarted = false;
         private static readonly object _sync = new object();
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
@@ -58,9 +59,10 @@ namespace TorleZa
             lock (_sync)
             {
                 _activeSubscribers++;
-                if (_activeSubscribers == 1)
+                // Started by the first subscriber; a start that failed is tried again by the next.
+                if (!_captureStarted)
                 {
-                    try { MD_StartAudioCapture(); } catch { }
+                    try { _captureStarted = MD_StartAudioCapture() != 0; } catch { }
                 }
             }
         }
@@ -75,6 +77,7 @@ namespace TorleZa
                 if (_activeSubscribers == 0)
                 {
                     try { MD_StopAudioCapture(); } catch { }
+                    _captureStarted = false;
                 }
             }
         }

@@ -49,17 +49,22 @@ namespace TorleZa
             _inboxThread = new Thread(InboxPollLoop) { IsBackground = true, Name = "TalneTixCloudInbox" };
             _inboxThread.Start();
 
-            // Only while running: the tunnel stopping after Stop must not bring the host back online.
-            _tunnel.OnStatusChanged += () =>
-            {
-                if (_running) ThreadPool.QueueUserWorkItem(_ => PublishPresenceNow(true));
-            };
+            _tunnel.OnStatusChanged += PublishOnTunnelStatus;
         }
 
         public void Stop()
         {
             _running = false;
+            _tunnel.OnStatusChanged -= PublishOnTunnelStatus;
+            // The heartbeat's last online PUT lands before the offline one, not after it.
+            if (_heartbeatThread != null) _heartbeatThread.Join();
             try { PublishPresenceNow(false); } catch { }
+        }
+
+        private void PublishOnTunnelStatus()
+        {
+            // Only while running: the tunnel stopping after Stop must not bring the host back online.
+            if (_running) ThreadPool.QueueUserWorkItem(_ => PublishPresenceNow(true));
         }
 
         // --- ACCOUNT MANAGEMENT ---
@@ -275,6 +280,7 @@ namespace TorleZa
                 }
 
                 string reqId = ConfigManager.RandomHex(12);
+                long createdAtMs = NowMs();
                 var sessionData = new Dictionary<string, object> { { "status", "waiting" }, { "createdAtMs", NowMs() } };
                 HttpJson("PUT", DbBaseUrl + "/sessions/" + reqId + ".json", _json.Serialize(sessionData));
 
@@ -283,7 +289,7 @@ namespace TorleZa
                 if (useSameAccountProof && IsLoggedIn)
                 {
                     authType = "account";
-                    proof = _config.Data.AccountProof;
+                    proof = AccountRequestProof(_config.Data.AccountProof, reqId, createdAtMs);
                 }
                 else if (!string.IsNullOrWhiteSpace(optionalPin))
                 {
@@ -298,7 +304,7 @@ namespace TorleZa
                     { "fromDeskId", _config.Data.DeskId },
                     { "authType", authType },
                     { "proof", proof },
-                    { "createdAtMs", NowMs() }
+                    { "createdAtMs", createdAtMs }
                 };
                 HttpJson("PUT", DbBaseUrl + "/inbox/" + normTarget + "/" + reqId + ".json", _json.Serialize(reqData));
 
@@ -491,7 +497,7 @@ namespace TorleZa
 
                 if (authType == "account" && IsLoggedIn && !string.IsNullOrEmpty(_config.Data.AccountProof))
                 {
-                    isApproved = string.Equals(proof, _config.Data.AccountProof, StringComparison.OrdinalIgnoreCase);
+                    isApproved = string.Equals(proof, AccountRequestProof(_config.Data.AccountProof, reqId, createdAt), StringComparison.OrdinalIgnoreCase);
                     if (isApproved) _config.AddAudit("INFO", "Acesso automático pela mesma conta (" + LoggedEmail + "): " + fromName);
                 }
                 else if (authType == "link" && !string.IsNullOrEmpty(proof))
@@ -562,6 +568,22 @@ namespace TorleZa
             vaultId = Sha256Hex("vault:" + rawDerivedHex);
             accountProof = Sha256Hex("acct-proof:" + rawDerivedHex);
             verifier = Sha256Hex("verify:" + vaultId);
+        }
+
+        /// <summary>
+        /// What an "account" request carries in place of the account proof, which the inbox would
+        /// show to anyone who knows the desk code: an HMAC of the request's id and time, keyed by
+        /// the proof, so only the account's own devices can make or check it, for that request alone.
+        /// </summary>
+        private static string AccountRequestProof(string accountProof, string reqId, long createdAtMs)
+        {
+            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(accountProof)))
+            {
+                byte[] b = hmac.ComputeHash(Encoding.UTF8.GetBytes(reqId + ":" + createdAtMs));
+                var sb = new StringBuilder(64);
+                foreach (var c in b) sb.Append(c.ToString("x2"));
+                return sb.ToString();
+            }
         }
 
         public static string Sha256Hex(string input)

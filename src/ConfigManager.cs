@@ -139,10 +139,11 @@ namespace TorleZa
                     Data = _json.Deserialize<HostConfigData>(jsonRaw);
                 }
             }
-            catch { Data = null; }
+            catch { Data = null; File.Copy(ConfigPath, ConfigPath + ".bad", true); }
 
             // A missing, unreadable or unparsable file lands here. The fresh config then
-            // overwrites the file, replacing the previous pairings and secrets.
+            // overwrites the file; an unreadable or unparsable one is first kept as
+            // config.json.bad (if even that copy fails, the start fails and nothing is lost).
             if (Data == null)
             {
                 Data = new HostConfigData

@@ -404,7 +404,7 @@ namespace TorleZa
         /// a terminator split across two chunks is still found. Bytes read past the headers belong
         /// to the body and come back in leftover. The status is the second token of the status
         /// line, so "HTTP/1.1 206 Partial Content" gives 206. It stays 0 if that token does not
-        /// parse.
+        /// parse, or if the stream ends before the blank line (the bytes read come back as text).
         /// </summary>
         private static string ReadRawHttpResponseHeaders(Stream s, out int statusCode, out byte[] leftover)
         {
@@ -428,6 +428,7 @@ namespace TorleZa
                     }
                 }
             }
+            if (hdrEnd < 0) return Encoding.ASCII.GetString(hdrMs.ToArray());
             byte[] all = hdrMs.ToArray();
             // hdrEnd - 4 leaves the blank line out of the returned text.
             string txt = Encoding.ASCII.GetString(all, 0, hdrEnd - 4);

@@ -101,18 +101,25 @@ namespace TorleZa
                 IPEndPoint remote = new IPEndPoint(IPAddress.Any, 0);
                 while (_running)
                 {
-                    byte[] data = _udpServer.Receive(ref remote);
-                    string msg = Encoding.UTF8.GetString(data).Trim();
-                    if (msg.StartsWith("TALNETIX_DISCOVER"))
+                    try
                     {
-                        string response = string.Format("{{\"type\":\"TALNETIX_HOST\",\"deskId\":\"{0}\",\"name\":\"{1}\",\"port\":{2}}}",
-                            EscapeJson(_config.Data.DeskId), EscapeJson(_config.Data.DeviceNickname), _config.Data.Port);
-                        byte[] resp = Encoding.UTF8.GetBytes(response);
-                        _udpServer.Send(resp, resp.Length, remote);
+                        byte[] data = _udpServer.Receive(ref remote);
+                        string msg = Encoding.UTF8.GetString(data).Trim();
+                        if (msg.StartsWith("TALNETIX_DISCOVER"))
+                        {
+                            string response = string.Format("{{\"type\":\"TALNETIX_HOST\",\"deskId\":\"{0}\",\"name\":\"{1}\",\"port\":{2}}}",
+                                EscapeJson(_config.Data.DeskId), EscapeJson(_config.Data.DeviceNickname), _config.Data.Port);
+                            byte[] resp = Encoding.UTF8.GetBytes(response);
+                            _udpServer.Send(resp, resp.Length, remote);
+                        }
                     }
+                    // A socket error on one datagram (such as a reset from a client whose port
+                    // has closed) skips it; the socket closed by Dispose ends the loop.
+                    catch (SocketException) when (_running) { }
                 }
             }
-            catch { }
+            // A failed bind ends the responder; it can then be started again.
+            catch { _running = false; }
         }
 
         public SystemStatsDto GetSystemStats()
@@ -127,7 +134,7 @@ namespace TorleZa
 
             double cpuPct = SampleCpuPercent();
 
-            TimeSpan uptimeSpan = TimeSpan.FromMilliseconds(Environment.TickCount & int.MaxValue);
+            TimeSpan uptimeSpan = TimeSpan.FromMilliseconds(GetTickCount64());
             string uptimeStr = string.Format("{0}d {1:D2}h {2:D2}m", uptimeSpan.Days, uptimeSpan.Hours, uptimeSpan.Minutes);
 
             // Status da Bateria e Volume
@@ -364,7 +371,9 @@ namespace TorleZa
         {
             DirectoryInfo di = new DirectoryInfo(System.IO.Path.GetFullPath(dirPath));
             if (!di.Exists) throw new DirectoryNotFoundException("Pasta não encontrada.");
-            string tempZip = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "talnetix_" + di.Name + "_" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".zip");
+            // A drive root's name (C:\) is no file name: its invalid characters are dropped.
+            string safeName = string.Concat(di.Name.Split(System.IO.Path.GetInvalidFileNameChars()));
+            string tempZip = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "talnetix_" + safeName + "_" + Guid.NewGuid().ToString("N").Substring(0, 6) + ".zip");
             ZipFile.CreateFromDirectory(di.FullName, tempZip, CompressionLevel.Fastest, false);
             return tempZip;
         }
@@ -448,6 +457,10 @@ namespace TorleZa
             t.Join(1000);
             return ok;
         }
+
+        // 64-bit milliseconds since boot; the 32-bit Environment.TickCount wraps after 24.9 days.
+        [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+        private static extern ulong GetTickCount64();
 
         private static string EscapeJson(string s) { return (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\""); }
 

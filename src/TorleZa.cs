@@ -196,9 +196,11 @@ namespace TorleZa
                 if (File.Exists(oldFile)) { try { File.Delete(oldFile); } catch { } }
                 // Windows lets a running executable be renamed but not overwritten. So the current
                 // file moves to .old first and the staged file then takes its name. The .old file
-                // is removed at the next Initialize.
+                // is removed at the next Initialize. If the staged file cannot take the name, the
+                // current file moves back, so the executable path is never left empty.
                 File.Move(_exePath, oldFile);
-                File.Move(newFile, _exePath);
+                try { File.Move(newFile, _exePath); }
+                catch { File.Move(oldFile, _exePath); throw; }
 
                 try
                 {

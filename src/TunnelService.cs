@@ -18,6 +18,13 @@ namespace TorleZa
         private readonly ConfigManager _config;
         private Process _tunnelProc;
         private volatile bool _active;
+        private volatile Thread _worker;
+
+        /// <summary>
+        /// True only on the worker of the latest StartTunnel. An older one, still in its retry
+        /// pause when the tunnel was started again, ends instead of running beside the new one.
+        /// </summary>
+        private bool IsCurrentWorker => _active && _worker == Thread.CurrentThread;
 
         /// <summary>
         /// Only https URLs on these tunnel hosts count. Any other link printed by the tunnel
@@ -70,7 +77,8 @@ namespace TorleZa
             StatusText = "Conectando rota global segura (HTTPS/WSS)...";
             OnStatusChanged?.Invoke();
 
-            new Thread(RunTunnelWorker) { IsBackground = true, Name = "TalneTixTunnelWorker" }.Start();
+            _worker = new Thread(RunTunnelWorker) { IsBackground = true, Name = "TalneTixTunnelWorker" };
+            _worker.Start();
 
             // UPnP gateway probe in background — never blocks tunnel startup or the code path
             new Thread(() =>
@@ -119,7 +127,7 @@ namespace TorleZa
             string cloudflaredPath = EnsureCloudflaredBinary();
             string sshPath = FindExe("ssh.exe") ?? @"C:\Windows\System32\OpenSSH\ssh.exe";
 
-            while (_active)
+            while (IsCurrentWorker)
             {
                 ProcessStartInfo psi = null;
 
@@ -163,32 +171,40 @@ namespace TorleZa
                     return;
                 }
 
+                Process proc = null;
                 try
                 {
-                    _tunnelProc = Process.Start(psi);
-                    if (_tunnelProc == null) break;
+                    proc = Process.Start(psi);
+                    if (proc == null) break;
+                    Process newer = Interlocked.Exchange(ref _tunnelProc, proc);
+                    // A stop during Process.Start found no process to kill: this run kills its
+                    // own, hands back a newer run's process if there is one, and ends.
+                    if (!IsCurrentWorker) { Interlocked.CompareExchange(ref _tunnelProc, newer, proc); proc.Kill(); proc.Dispose(); break; }
 
                     // Both streams are parsed because the public URL may appear on stdout or
                     // stderr.
-                    _tunnelProc.OutputDataReceived += (s, e) => ParseOutputLine(e.Data);
-                    _tunnelProc.ErrorDataReceived += (s, e) => ParseOutputLine(e.Data);
-                    _tunnelProc.BeginOutputReadLine();
-                    _tunnelProc.BeginErrorReadLine();
+                    proc.OutputDataReceived += (s, e) => ParseOutputLine(e.Data);
+                    proc.ErrorDataReceived += (s, e) => ParseOutputLine(e.Data);
+                    proc.BeginOutputReadLine();
+                    proc.BeginErrorReadLine();
 
                     // Blocks until tunnel exits/crashes
-                    _tunnelProc.WaitForExit();
+                    proc.WaitForExit();
                 }
                 catch (Exception ex)
                 {
-                    StatusText = "Reconectando rota externa (" + ex.Message + ")";
+                    if (IsCurrentWorker) StatusText = "Reconectando rota externa (" + ex.Message + ")";
                 }
+                // The exited process is released here (StopTunnel may have released it already).
+                if (proc != null) { Interlocked.CompareExchange(ref _tunnelProc, null, proc); proc.Dispose(); }
 
-                // After the process exits while still active, the stale URL is cleared and the
-                // next attempt starts after 2.5 s. A tunnel that keeps crashing therefore restarts
-                // at most about every 2.5 s.
-                if (_active)
+                // After the process exits while still active, the stale URL is cleared, waiters
+                // wait for the next one, and the next attempt starts after 2.5 s. A tunnel that
+                // keeps crashing therefore restarts at most about every 2.5 s.
+                if (IsCurrentWorker)
                 {
                     PublicUrl = "";
+                    _urlReadyEvent.Reset();
                     Thread.Sleep(2500);
                 }
             }

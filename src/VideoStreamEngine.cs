@@ -34,8 +34,15 @@ namespace TorleZa
         /// </summary>
         private readonly object _frameLock = new object();
         private Process _ffmpegProc;
-        private Thread _readerThread;
+        private volatile Thread _readerThread;
         private volatile bool _running;
+
+        /// <summary>
+        /// True only on the worker of the latest start. An older worker that Stop could not join in
+        /// time (its frame handler was still busy) leaves at its next check, even after a restart.
+        /// </summary>
+        private bool IsCurrentWorker => _running && _readerThread == Thread.CurrentThread;
+
         private VideoFramePacket _latestFrame;
         /// <summary>
         /// Bumped once per published frame. StreamWorker compares it before and after a ddagrab run
@@ -173,7 +180,7 @@ namespace TorleZa
 
         private void StreamWorker()
         {
-            while (_running)
+            while (IsCurrentWorker)
             {
                 // Bounds are read again on every restart, so monitor layout changes take effect
                 // the next time FFmpeg starts.
@@ -210,13 +217,13 @@ namespace TorleZa
                     long before = Interlocked.Read(ref _seq);
                     RunFfmpegPipe(ffmpegExe, ddaArgs, outW, outH, bounds);
                     // A run cut short by Stop must not count as a ddagrab failure.
-                    if (!_running) break;
+                    if (!IsCurrentWorker) break;
                     long after = Interlocked.Read(ref _seq);
                     // Se ddagrab terminou sem produzir 1 frame, marca pra pular no próximo
                     if (after == before) _ddaAvailable = false;
                 }
 
-                if (!_running) break;
+                if (!IsCurrentWorker) break;
 
                 // 2ª tentativa: gdigrab (fallback universal)
                 string gdiArgs =
@@ -231,7 +238,7 @@ namespace TorleZa
                 // virtual-screen case. Only an exception returns false; a normal exit restarts
                 // FFmpeg at once.
                 bool ok = RunFfmpegPipe(ffmpegExe, gdiArgs, outW, outH, bounds);
-                if (!_running) break;
+                if (!IsCurrentWorker) break;
                 // Pause after a failed start so a broken setup does not respawn FFmpeg in a tight
                 // loop.
                 if (!ok) Thread.Sleep(250);
@@ -244,6 +251,7 @@ namespace TorleZa
         /// </summary>
         private bool RunFfmpegPipe(string ffmpegExe, string args, int outW, int outH, Rectangle bounds)
         {
+            Process proc = null;
             try
             {
                 var psi = new ProcessStartInfo
@@ -257,15 +265,18 @@ namespace TorleZa
                 };
 
                 // Stored in the field so Stop can kill the process from another thread, which also
-                // ends the blocking Read below.
-                _ffmpegProc = Process.Start(psi);
-                if (_ffmpegProc == null) return false;
+                // ends the blocking Read below. The worker itself only ever kills its own process.
+                proc = Process.Start(psi);
+                _ffmpegProc = proc;
+                if (proc == null) return false;
+                // stderr is drained (and dropped), so FFmpeg never blocks on a full error pipe.
+                proc.BeginErrorReadLine();
 
-                var stream = _ffmpegProc.StandardOutput.BaseStream;
+                var stream = proc.StandardOutput.BaseStream;
                 var buf = new byte[64 * 1024];
                 var accum = new MemoryStream(256 * 1024);
 
-                while (_running && !_ffmpegProc.HasExited)
+                while (IsCurrentWorker && !proc.HasExited)
                 {
                     // Blocks until FFmpeg writes. A return of 0 means its stdout has closed.
                     int read = stream.Read(buf, 0, buf.Length);
@@ -276,12 +287,12 @@ namespace TorleZa
                 }
 
                 // Returns true even when FFmpeg exited on its own. The caller simply restarts it.
-                KillProcessSafe();
+                KillProcessSafe(proc);
                 return true;
             }
             catch
             {
-                KillProcessSafe();
+                KillProcessSafe(proc);
                 return false;
             }
         }
@@ -454,11 +465,13 @@ namespace TorleZa
             return null;
         }
 
-        private void KillProcessSafe()
+        private void KillProcessSafe(Process own = null)
         {
-            // Exchange lets Stop and the worker both call this, while only one of them kills and
-            // disposes a given process.
-            var p = Interlocked.Exchange(ref _ffmpegProc, null);
+            // Stop takes whatever process the field holds. A worker passes its own process and
+            // clears the field only while it still holds that one, so it never kills a newer
+            // worker's; a process that both kill is killed and disposed twice, harmlessly.
+            if (own != null) Interlocked.CompareExchange(ref _ffmpegProc, null, own);
+            var p = own ?? Interlocked.Exchange(ref _ffmpegProc, null);
             if (p == null) return;
             try { if (!p.HasExited) p.Kill(); } catch { }
             try { p.Dispose(); } catch { }

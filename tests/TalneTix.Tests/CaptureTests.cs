@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using TorleZa;
@@ -57,6 +58,56 @@ namespace TalneTix.Tests
                 engine.Stop();
                 Assert.True(Gone(second));
             }
+        }
+
+        [Fact]
+        public void RestartWhileAFrameHandlerIsBusyLeavesOnlyTheNewWorker()
+        {
+            var release = new ManualResetEventSlim(false);
+            int busy = 0;
+            var senders = new ConcurrentQueue<int>();
+            using (VideoStreamEngine engine = new VideoStreamEngine())
+            {
+                engine.OnFrameReady += f =>
+                {
+                    // The first frame's handler holds its worker, as a synchronous UI marshal does.
+                    if (Interlocked.CompareExchange(ref busy, Thread.CurrentThread.ManagedThreadId, 0) == 0) release.Wait();
+                    senders.Enqueue(Thread.CurrentThread.ManagedThreadId);
+                };
+                engine.ConfigureAndStart(0, 10, 50, 70);
+                Assert.True(SpinWait.SpinUntil(() => busy != 0, 10000));
+                engine.Stop();
+                engine.ConfigureAndStart(0, 10, 60, 70);
+                release.Set();
+                Thread.Sleep(1500);
+                while (senders.TryDequeue(out _)) { }
+                Thread.Sleep(2500);
+                Assert.NotEmpty(senders);
+                Assert.DoesNotContain(busy, senders);
+                Assert.Single(senders.Distinct());
+            }
+        }
+
+        [Fact]
+        public void FramesKeepComingWhileFfmpegWritesErrors()
+        {
+            // An ffmpeg that writes more error lines than a pipe holds before capturing.
+            string standin = VideoStreamEngine.FindFfmpegExecutable(), dir = TestEnv.TempDir(), noisy = Path.Combine(dir, "ffmpeg.exe");
+            File.WriteAllText(noisy, "#!/bin/sh\nyes 'erro de captura' | head -c 300000 >&2\nexec '" + standin + "' \"$@\"\n");
+            Process.Start("chmod", "+x " + noisy).WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", ";" + dir + ";" + path);
+            var frames = new BlockingCollection<VideoFramePacket>();
+            try
+            {
+                using (VideoStreamEngine engine = new VideoStreamEngine())
+                {
+                    engine.OnFrameReady += f => frames.Add(f);
+                    engine.ConfigureAndStart(0, 10, 50, 70);
+                    Assert.True(frames.TryTake(out _, 10000));
+                }
+            }
+            finally { Environment.SetEnvironmentVariable("PATH", path); }
         }
     }
 }

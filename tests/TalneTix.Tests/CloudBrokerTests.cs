@@ -170,7 +170,8 @@ namespace TalneTix.Tests
 
                 // reqId -> expected rejection reason ("" = accepted)
                 var expect = new Dictionary<string, string> {
-                    { Ask(h, "account", h.Host.Config.Data.AccountProof), "" }, { Ask(h, "account", "00ff"), refused },
+                    // The account proof itself never travels, so one read from an inbox opens nothing.
+                    { Ask(h, "account", h.Host.Config.Data.AccountProof), refused }, { Ask(h, "account", "00ff"), refused },
                     { Ask(h, "link", h.Host.Config.ActivePairCode), "" }, { Ask(h, "link", "errado"), refused },
                     { Ask(h, "pin", pin), "" }, { Ask(h, "pin", "0000"), "PIN incorreto." },
                     { Ask(h, "ask", "", "Sim"), "" }, { Ask(h, "ask", "", "Nao"), refused } };
@@ -215,6 +216,14 @@ namespace TalneTix.Tests
                 Assert.Equal(host.DeskId, ok.DeskId);
                 Assert.Equal("http://" + ConfigManager.GetLocalIpv4Addresses()[0] + ":" + host.Host.Config.Data.Port, ok.BestBaseUrl);
                 Assert.Equal(200, StatsWithTicket(host, ok.Ticket));
+
+                // Same account: let in without a PIN.
+                string email = "mesma" + ConfigManager.RandomHex(4) + "@exemplo.com";
+                Assert.True(host.Broker.RegisterAccount(email, "segredo1", out string err), err);
+                Assert.True(caller.Broker.LoginAccount(email, "segredo1", out err), err);
+                OutgoingConnectResult mine = caller.Broker.RequestRemoteSession(host.DeskId, true, null);
+                Assert.True(mine.Ok, mine.Error);
+                Assert.Equal(200, StatsWithTicket(host, mine.Ticket));
 
                 host.Host.Config.Data.RequireCustomPassword = true;
                 host.Broker.PublishPresenceNow(true);

@@ -39,6 +39,7 @@ namespace TalneTix.Tests
             ConfigManager fresh = new ConfigManager(dir);
             Assert.NotEqual(c.Data.DeskId, fresh.Data.DeskId);
             Assert.True(fresh.VerifyPassword(fresh.Data.DisplayPinHint));
+            Assert.Equal("{ corrompido", File.ReadAllText(path + ".bad"));
         }
 
         [Fact]

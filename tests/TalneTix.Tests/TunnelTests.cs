@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using TorleZa;
@@ -33,6 +34,17 @@ namespace TalneTix.Tests
                 Assert.True(SpinWait.SpinUntil(() => tunnel.PublicUrl == url, 6000));
                 int pid = ((Process)procField.GetValue(tunnel)).Id;
                 Assert.NotEqual(firstPid, pid);
+
+                // Started again while the worker waits to retry: one worker, one tunnel process.
+                Process.GetProcessById(pid).Kill();
+                Assert.True(SpinWait.SpinUntil(() => tunnel.PublicUrl == "", 3000));
+                tunnel.StartTunnel();
+                Assert.Equal(url, tunnel.EnsurePublicUrlReady(5000));
+                Thread.Sleep(3500);
+                string[] running = Directory.GetDirectories("/proc").Where(d => { try { return File.ReadAllText(d + "/cmdline").Contains("127.0.0.1:" + config.Data.Port + "\0"); } catch { return false; } }).ToArray();
+                Assert.Single(running);
+                pid = ((Process)procField.GetValue(tunnel)).Id;
+                Assert.Equal("/proc/" + pid, running[0]);
 
                 tunnel.StopTunnel();
                 Assert.False(tunnel.IsRunning);
