@@ -577,13 +577,7 @@ namespace TorleZa
         /// </summary>
         private static string AccountRequestProof(string accountProof, string reqId, long createdAtMs)
         {
-            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(accountProof)))
-            {
-                byte[] b = hmac.ComputeHash(Encoding.UTF8.GetBytes(reqId + ":" + createdAtMs));
-                var sb = new StringBuilder(64);
-                foreach (var c in b) sb.Append(c.ToString("x2"));
-                return sb.ToString();
-            }
+            return ConfigManager.HmacHex(reqId + ":" + createdAtMs, accountProof);
         }
 
         public static string Sha256Hex(string input)

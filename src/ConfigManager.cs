@@ -519,7 +519,7 @@ namespace TorleZa
             }
         }
 
-        private static string HmacHex(string data, string secret)
+        public static string HmacHex(string data, string secret)
         {
             // The key is the UTF-8 bytes of the secret string as written, not decoded hex.
             using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(secret)))
