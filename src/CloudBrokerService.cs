@@ -281,7 +281,7 @@ namespace TorleZa
 
                 string reqId = ConfigManager.RandomHex(12);
                 long createdAtMs = NowMs();
-                var sessionData = new Dictionary<string, object> { { "status", "waiting" }, { "createdAtMs", NowMs() } };
+                var sessionData = new Dictionary<string, object> { { "status", "waiting" }, { "createdAtMs", createdAtMs } };
                 HttpJson("PUT", DbBaseUrl + "/sessions/" + reqId + ".json", _json.Serialize(sessionData));
 
                 string authType = "ask";
