@@ -624,10 +624,19 @@ namespace TorleZa
                 using (var st = req.GetRequestStream()) st.Write(bytes, 0, bytes.Length);
             }
 
-            using (var resp = (HttpWebResponse)req.GetResponse())
-            using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+            try
             {
-                return sr.ReadToEnd();
+                using (var resp = (HttpWebResponse)req.GetResponse())
+                using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
+                {
+                    return sr.ReadToEnd();
+                }
+            }
+            catch (WebException ex)
+            {
+                // An error status carries its own response; release its connection before rethrowing.
+                ex.Response?.Dispose();
+                throw;
             }
         }
 
