@@ -23,11 +23,6 @@ namespace TalneTix.Tests
             return pid;
         }
 
-        static bool Gone(int pid)
-        {
-            return SpinWait.SpinUntil(() => !File.Exists("/proc/" + pid + "/cmdline") || File.ReadAllText("/proc/" + pid + "/cmdline") == "", 3000);
-        }
-
         [Fact]
         public void StreamsScreenJpegsAtScaleRestartsAndStopEndsFfmpeg()
         {
@@ -56,7 +51,7 @@ namespace TalneTix.Tests
                 Assert.True(frame.CursorX >= 0 && frame.CursorX <= 1 && frame.CursorY >= 0 && frame.CursorY <= 1);
 
                 engine.Stop();
-                Assert.True(Gone(second));
+                Assert.True(TestEnv.ProcessGone(second));
             }
         }
 

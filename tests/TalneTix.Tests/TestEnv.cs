@@ -28,6 +28,12 @@ namespace TalneTix.Tests
             AudioBridge.Initialize(AppDir);
         }
 
+        /// <summary>Waits up to 3 s for the process to be gone, or a zombie with an empty command line.</summary>
+        public static bool ProcessGone(int pid)
+        {
+            return System.Threading.SpinWait.SpinUntil(() => { try { return File.ReadAllText("/proc/" + pid + "/cmdline") == ""; } catch (IOException) { return true; } }, 3000);
+        }
+
         public static int FreePort()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);

@@ -48,8 +48,7 @@ namespace TalneTix.Tests
 
                 tunnel.StopTunnel();
                 Assert.False(tunnel.IsRunning);
-                // Gone, or a zombie with an empty command line.
-                Assert.True(SpinWait.SpinUntil(() => { try { return File.ReadAllText("/proc/" + pid + "/cmdline") == ""; } catch (IOException) { return true; } }, 3000));
+                Assert.True(TestEnv.ProcessGone(pid));
             }
             finally { tunnel.StopTunnel(); }
         }
