@@ -245,7 +245,8 @@ namespace TorleZa
                     });
                 }
             }
-            catch { }
+            // A failed read is not an empty account: null lets the caller show the error.
+            catch { return null; }
             return list;
         }
 

@@ -1520,6 +1520,11 @@ namespace TorleZa
             Dispatcher.Invoke(() =>
             {
                 _myComputersStack.Children.Clear();
+                if (devs == null)
+                {
+                    _myComputersStack.Children.Add(new TextBlock { Text = "Não foi possível carregar seus computadores. Verifique a conexão e tente novamente.", FontSize = 13.0, Foreground = TextMuted, TextWrapping = TextWrapping.Wrap });
+                    return;
+                }
                 string mine = CloudBrokerService.NormalizeDeskId(_config.Data.DeskId);
                 foreach (CloudDeviceItem d in devs)
                 {
