@@ -415,19 +415,17 @@ namespace TorleZa
                 BorderBrush = BorderSubtle,
                 BorderThickness = new Thickness(1.0),
                 CornerRadius = new CornerRadius(14.0),
-                // TIGHTER PADDING FOR ULTRA-COMPACT PREMIUM GLASS CODING BOX!
                 Padding = new Thickness(28.0, 8.0, 28.0, 10.0),
                 Cursor = Cursors.Hand,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 ToolTip = "Clique para copiar seu código"
             };
 
-            // SLIM FONT WEIGHT AND SIZE FOR THE DESK ID CODE!
             _lblBigCode = new TextBlock
             {
                 Text = FormatSpacedCode(_config.Data.DeskId),
                 FontFamily = new FontFamily("Segoe UI, Inter"),
-                FontSize = 40.0, // SLIMMER AND ELEGANT
+                FontSize = 40.0,
                 FontWeight = FontWeights.ExtraBold,
                 Foreground = BrandBlue,
                 HorizontalAlignment = HorizontalAlignment.Center
@@ -477,8 +475,7 @@ namespace TorleZa
             // match.
             _chkRequirePass.Click += delegate
             {
-                bool isChecked = _chkRequirePass.IsChecked == true;
-                _config.Data.RequireCustomPassword = isChecked;
+                _config.Data.RequireCustomPassword = _chkRequirePass.IsChecked == true;
                 _config.Save();
                 _cloud.PublishPresenceNow(true); // broadcast update
                 RefreshPasswordToggleUi();
@@ -628,7 +625,6 @@ namespace TorleZa
                 Margin = new Thickness(0.0, 0.0, 0.0, 8.0)
             });
 
-            // QR card fixed nicely!
             Border qrImgFrame = new Border
             {
                 Background = SurfaceWhite,
@@ -1003,9 +999,9 @@ namespace TorleZa
             tabGeral.Content = stackGeral;
 
             // Tab 2: Sessões Ativas & Desconectar
-            TabItem tabEspelho = new TabItem { Header = "  Acessos Ativos  " };
-            StackPanel stackEspelho = new StackPanel { Margin = new Thickness(12.0, 16.0, 12.0, 10.0) };
-            DockPanel dpEspelho = new DockPanel { Margin = new Thickness(0.0, 0.0, 0.0, 12.0) };
+            TabItem tabSessions = new TabItem { Header = "  Acessos Ativos  " };
+            StackPanel stackSessions = new StackPanel { Margin = new Thickness(12.0, 16.0, 12.0, 10.0) };
+            DockPanel dpSessions = new DockPanel { Margin = new Thickness(0.0, 0.0, 0.0, 12.0) };
             Button disconnectAllBtn = MakePillButton("Encerrar todos os acessos", DangerRed, Brushes.White, 12.0, new Thickness(14.0, 6.0, 14.0, 6.0));
             // The list is rebuilt right away instead of waiting for the next timer tick.
             disconnectAllBtn.Click += delegate
@@ -1014,13 +1010,13 @@ namespace TorleZa
                 RefreshSettingsView();
             };
             DockPanel.SetDock(disconnectAllBtn, Dock.Right);
-            dpEspelho.Children.Add(disconnectAllBtn);
-            dpEspelho.Children.Add(new TextBlock { Text = "Conectados a este computador agora:", FontSize = 15.0, FontWeight = FontWeights.Bold, Foreground = BrandBlue, VerticalAlignment = VerticalAlignment.Center });
-            stackEspelho.Children.Add(dpEspelho);
+            dpSessions.Children.Add(disconnectAllBtn);
+            dpSessions.Children.Add(new TextBlock { Text = "Conectados a este computador agora:", FontSize = 15.0, FontWeight = FontWeights.Bold, Foreground = BrandBlue, VerticalAlignment = VerticalAlignment.Center });
+            stackSessions.Children.Add(dpSessions);
 
             _activeSessionsStack = new StackPanel();
-            stackEspelho.Children.Add(_activeSessionsStack);
-            tabEspelho.Content = stackEspelho;
+            stackSessions.Children.Add(_activeSessionsStack);
+            tabSessions.Content = stackSessions;
 
             // Tab 3: Chat
             TabItem tabChat = new TabItem { Header = "  Chat  " };
@@ -1121,7 +1117,7 @@ namespace TorleZa
             tabAvancado.Content = stackAvancado;
 
             tabs.Items.Add(tabGeral);
-            tabs.Items.Add(tabEspelho);
+            tabs.Items.Add(tabSessions);
             tabs.Items.Add(tabChat);
             tabs.Items.Add(tabAvancado);
 
@@ -1165,9 +1161,9 @@ namespace TorleZa
         /// </summary>
         private void RefreshPasswordToggleUi()
         {
-            bool isKegalEnabled = _config.Data.RequireCustomPassword;
-            _chkRequirePass.IsChecked = isKegalEnabled;
-            _pnlPasswordControls.Visibility = isKegalEnabled ? Visibility.Visible : Visibility.Collapsed;
+            bool passwordRequired = _config.Data.RequireCustomPassword;
+            _chkRequirePass.IsChecked = passwordRequired;
+            _pnlPasswordControls.Visibility = passwordRequired ? Visibility.Visible : Visibility.Collapsed;
             _lblCurrentPass.Text = "Senha: " + _config.Data.DisplayPinHint;
         }
 
@@ -1197,10 +1193,10 @@ namespace TorleZa
         /// </summary>
         private async void StartRemoteConnect(string targetCode, bool useAccountProof, string password = "")
         {
-            string rawCode = CloudBrokerService.NormalizeDeskId(targetCode);
+            string normalizedCode = CloudBrokerService.NormalizeDeskId(targetCode);
             // Codes that normalize to fewer than six characters are refused locally, with no
             // network request. Six or more pass through.
-            if (rawCode.Length < 6)
+            if (normalizedCode.Length < 6)
             {
                 _lblConnectStatus.Foreground = DangerRed;
                 _lblConnectStatus.Text = "Digite os 9 números do código TalneTix.";
@@ -1211,7 +1207,7 @@ namespace TorleZa
             _lblConnectStatus.Foreground = BrandBlue;
             _lblConnectStatus.Text = useAccountProof ? "Conectando ao seu computador..." : string.IsNullOrEmpty(password) ? "Solicitação enviada! Aguardando a pessoa clicar em Aceitar na tela dela..." : "Validando senha e iniciando conexão...";
 
-            OutgoingConnectResult result = await System.Threading.Tasks.Task.Run(() => _cloud.RequestRemoteSession(rawCode, useAccountProof, password));
+            OutgoingConnectResult result = await System.Threading.Tasks.Task.Run(() => _cloud.RequestRemoteSession(normalizedCode, useAccountProof, password));
             // The button is re-enabled before the password prompt, so the retry below starts with
             // it usable again.
             _btnConnectRemote.IsEnabled = true;
@@ -1222,13 +1218,13 @@ namespace TorleZa
                 // The id returned by the host is preferred; otherwise the typed code is shown
                 // re-spaced. A null return (Cancel or a closed dialog) and an empty password both
                 // end as "Conexão cancelada".
-                string promptedPw = ShowPasswordPromptPopup(result.HostName, result.DeskId ?? FormatSpacedCode(rawCode));
+                string promptedPw = ShowPasswordPromptPopup(result.HostName, result.DeskId ?? FormatSpacedCode(normalizedCode));
                 if (!string.IsNullOrEmpty(promptedPw))
                 {
                     // The retry reuses the already-normalized code and always passes
                     // useAccountProof as false. If it again returns NeedsPassword, the user is
                     // prompted again.
-                    StartRemoteConnect(rawCode, false, promptedPw);
+                    StartRemoteConnect(normalizedCode, false, promptedPw);
                 }
                 else
                 {
@@ -1683,19 +1679,19 @@ namespace TorleZa
             System.Windows.Forms.ContextMenuStrip menu = new System.Windows.Forms.ContextMenuStrip();
             // Tray menu and double-click handlers are WinForms events. Anything that touches WPF
             // is marshalled with Dispatcher.Invoke.
-            menu.Items.Add("Abrir TalneTix", null, delegate { Dispatcher.Invoke(new Action(RestoreWindow)); });
+            menu.Items.Add("Abrir TalneTix", null, delegate { Dispatcher.Invoke(RestoreWindow); });
             // The menu label and the tray tooltip capture DeskId when the tray is built and are
             // not updated afterwards.
-            menu.Items.Add("Copiar meu código (" + _config.Data.DeskId + ")", null, delegate { Dispatcher.Invoke(new Action(delegate { Clipboard.SetText(_config.Data.DeskId); })); });
+            menu.Items.Add("Copiar meu código (" + _config.Data.DeskId + ")", null, delegate { Dispatcher.Invoke(() => Clipboard.SetText(_config.Data.DeskId)); });
             // This item calls the server directly and makes no UI call itself.
             menu.Items.Add("Encerrar acessos ativos", null, delegate { _server.DisconnectAllSessions(); });
             menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
             // _reallyExit must be set before Close, so the Closing handler lets the window close
             // even with minimize-to-tray on.
-            menu.Items.Add("Sair completamente", null, delegate { _reallyExit = true; Dispatcher.Invoke(new Action(Close)); });
+            menu.Items.Add("Sair completamente", null, delegate { _reallyExit = true; Dispatcher.Invoke(Close); });
 
             _trayIcon = new NotifyIconWinForms { Icon = DashboardForm.CreateBrandIcon(), Text = "TalneTix — Código: " + _config.Data.DeskId, ContextMenuStrip = menu, Visible = true };
-            _trayIcon.DoubleClick += delegate { Dispatcher.Invoke(new Action(RestoreWindow)); };
+            _trayIcon.DoubleClick += delegate { Dispatcher.Invoke(RestoreWindow); };
         }
 
         private void WireBackendEvents()
@@ -1878,7 +1874,7 @@ namespace TorleZa
                 {
                     // Example: 1 session gives "● 1 acesso em andamento", and 3 give "● 3 acessos
                     // em andamento".
-                    _statusDotText.Text = sessions == 1 ? "● 1 acesso em andamento" : "● " + sessions.ToString() + " acessos em andamento";
+                    _statusDotText.Text = sessions == 1 ? "● 1 acesso em andamento" : "● " + sessions + " acessos em andamento";
                 }
                 else
                 {
@@ -1919,7 +1915,7 @@ namespace TorleZa
                     // The restore callback is marshalled to this window's dispatcher. The
                     // disconnect callback goes straight to the server.
                     _sessionPill = new SessionPillForm(
-                        () => Dispatcher.Invoke(new Action(RestoreWindow)),
+                        () => Dispatcher.Invoke(RestoreWindow),
                         () => _server.DisconnectAllSessions());
                 }
                 _sessionPill.UpdateCount(sessions);
