@@ -56,7 +56,7 @@ namespace TorleZa
             int status = 0;
             byte[] bodyBytes = SendDuplexHttp(server, "GET", "/api/public-info", null, null, out status);
             Assert(status == 200, "public-info status != 200");
-            Dictionary<string, object> pubInfo = (Dictionary<string, object>)Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(bodyBytes));
+            Dictionary<string, object> pubInfo = Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(bodyBytes));
             Assert(Convert.ToBoolean(pubInfo["ok"]) && Convert.ToBoolean(pubInfo["hasApk"]), "public-info flags invalid");
 
             string[] assets = { "/", "/styles.css", "/app.js", "/manifest.json", "/sw.js", "/icon.svg", "/api/qr.svg?u=http://localhost:7070" };
@@ -106,7 +106,7 @@ namespace TorleZa
             Assert(status == 200, "QR Pair login status != 200");
             // remember=true is what makes the pair login return a deviceToken, and 6b depends on
             // that token.
-            string devToken = Convert.ToString(((Dictionary<string, object>)Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(qrAuthResp)))["deviceToken"]);
+            string devToken = Convert.ToString(Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(qrAuthResp))["deviceToken"]);
             Assert(!string.IsNullOrEmpty(devToken), "Empty deviceToken on pair");
 
             // 6b. 1-Tap Login with deviceToken
@@ -118,7 +118,7 @@ namespace TorleZa
             Assert(status == 200, "1-Tap deviceToken reconnect failed");
             // This ticket is the one sent as X-Session-Ticket in every authenticated step after
             // this.
-            string sessTicket = Convert.ToString(((Dictionary<string, object>)Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(tapAuthResp)))["ticket"]);
+            string sessTicket = Convert.ToString(Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(tapAuthResp))["ticket"]);
             Assert(!string.IsNullOrEmpty(sessTicket), "Empty session ticket");
 
             // 6c. Personal iPhone Login
@@ -153,7 +153,7 @@ namespace TorleZa
             passed++;
 
             // --- 8. FILE MANAGER (QUICK PATHS, MKDIR, 128KB HEADER UPLOAD, SHA-256 VERIFY, ZIP, DELETE) ---
-            byte[] quickBytes = SendDuplexHttp(server, "GET", "/api/files/quick", authHdr, null, out status);
+            SendDuplexHttp(server, "GET", "/api/files/quick", authHdr, null, out status);
             Assert(status == 200, "files/quick != 200");
 
             string tmpDir = Path.Combine(config.BaseDir, "_selftest_files");
@@ -179,7 +179,7 @@ namespace TorleZa
             string upPath = "/api/files/upload?dir=" + Uri.EscapeDataString(subDir) + "&name=camera_01.bin";
             byte[] upResp = SendDuplexHttp(server, "POST", upPath, uploadHdr, binData, out status);
             Assert(status == 200, "File upload failed");
-            string savedPath = Convert.ToString(((Dictionary<string, object>)Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(upResp)))["savedPath"]);
+            string savedPath = Convert.ToString(Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(upResp))["savedPath"]);
 
             // Download File & Verify SHA-256 Hash
             byte[] fileRead = SendDuplexHttp(server, "GET", "/api/files/download?path=" + Uri.EscapeDataString(savedPath), authHdr, null, out status);
@@ -204,7 +204,7 @@ namespace TorleZa
             byte[] clipBytes = Encoding.UTF8.GetBytes(Json.Serialize(new Dictionary<string, object> { { "text", clipTxt } }));
             SendDuplexHttp(server, "POST", "/api/clipboard", MergeHeaders(authHdr, JsonHeaders(clipBytes.Length)), clipBytes, out status);
             Assert(status == 200, "Clipboard POST failed");
-            byte[] clipGet = SendDuplexHttp(server, "GET", "/api/clipboard", authHdr, null, out status);
+            SendDuplexHttp(server, "GET", "/api/clipboard", authHdr, null, out status);
             Assert(status == 200, "Clipboard GET failed");
             Console.WriteLine("[PASS] 09. Clipboard Sync Endpoints");
             passed++;
@@ -278,10 +278,10 @@ namespace TorleZa
                 // The header read may already have consumed the start of the hello frame. Those
                 // leftover bytes must be served before reading the pipe again, or the frame stream
                 // goes out of step.
-                BufferedPipeReader cr = new BufferedPipeReader(wsPipeClt, leftover);
+                BufferedPipeReader frameReader = new BufferedPipeReader(wsPipeClt, leftover);
 
                 int opcode;
-                byte[] hello = cr.ReadWsFrame(out opcode);
+                byte[] hello = frameReader.ReadWsFrame(out opcode);
                 Assert(opcode == 1 && Encoding.UTF8.GetString(hello).Contains("\"hello\""), "Missing hello WS frame");
 
                 // 1. Send Masked Ping
@@ -306,7 +306,7 @@ namespace TorleZa
                 // frames.
                 while ((framesProcessed < 4 || !gotPong || !gotChatPush) && (DateTime.UtcNow - t0).TotalSeconds < 10)
                 {
-                    byte[] payload = cr.ReadWsFrame(out opcode);
+                    byte[] payload = frameReader.ReadWsFrame(out opcode);
                     if (payload == null) break;
                     if (opcode == 1)
                     {
@@ -471,9 +471,9 @@ namespace TorleZa
                 {
                     if (_pos < _len)
                     {
-                        int toc = Math.Min(_len - _pos, n - off);
-                        Buffer.BlockCopy(_buf, _pos, dest, off, toc);
-                        _pos += toc; off += toc;
+                        int toCopy = Math.Min(_len - _pos, n - off);
+                        Buffer.BlockCopy(_buf, _pos, dest, off, toCopy);
+                        _pos += toCopy; off += toCopy;
                     }
                     else
                     {
@@ -495,24 +495,24 @@ namespace TorleZa
                 byte[] h = ReadExact(2);
                 if (h == null) return null;
                 opcode = h[0] & 0x0F;
-                long pl = h[1] & 0x7F;
+                long payloadLen = h[1] & 0x7F;
                 // A length of 126 means a 16-bit big-endian length follows, so 01 00 gives 256. A
                 // length of 127 means a 64-bit big-endian length follows, which is then cast to
                 // int.
-                if (pl == 126)
+                if (payloadLen == 126)
                 {
                     byte[] e = ReadExact(2);
                     if (e == null) return null;
-                    pl = (e[0] << 8) | e[1];
+                    payloadLen = (e[0] << 8) | e[1];
                 }
-                else if (pl == 127)
+                else if (payloadLen == 127)
                 {
                     byte[] e = ReadExact(8);
                     if (e == null) return null;
-                    pl = 0;
-                    for (int i = 0; i < 8; i++) pl = (pl << 8) | e[i];
+                    payloadLen = 0;
+                    for (int i = 0; i < 8; i++) payloadLen = (payloadLen << 8) | e[i];
                 }
-                return ReadExact((int)pl);
+                return ReadExact((int)payloadLen);
             }
         }
 
