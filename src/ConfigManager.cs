@@ -322,8 +322,7 @@ namespace TorleZa
             string raw = deviceId + "|" + Uri.EscapeDataString(deviceName ?? "Celular") + "|" + expiry.ToString();
             string sig = HmacHex(raw, Data.ServerSecret);
             string packed = raw + "|" + sig;
-            string b64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(packed)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-            return b64;
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(packed)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         }
 
         public bool ValidateSessionTicket(string ticket, out string deviceId, out string deviceName)

@@ -356,8 +356,8 @@ namespace TorleZa
                 // and clamped to 0..1. For example, bounds X=1920 with width 1920 and the cursor
                 // at X=2880 gives 0.5.
                 Point cursor = Cursor.Position;
-                float gx = bounds.Width > 0 ? ((float)(cursor.X - bounds.X) / (float)bounds.Width) : 0.5f;
-                float gy = bounds.Height > 0 ? ((float)(cursor.Y - bounds.Y) / (float)bounds.Height) : 0.5f;
+                float gx = bounds.Width > 0 ? ((float)(cursor.X - bounds.X) / bounds.Width) : 0.5f;
+                float gy = bounds.Height > 0 ? ((float)(cursor.Y - bounds.Y) / bounds.Height) : 0.5f;
 
                 var frame = new VideoFramePacket
                 {
