@@ -60,14 +60,19 @@ namespace TalneTix.Tests
 
                     // Program hooks Ctrl+C only after printing READY: a Ctrl+C sent before the
                     // host catches SIGINT ends it by the signal. Then answer as a terminal the
-                    // cursor query Mono sends on hooking it (it waits up to 1 s for it).
+                    // cursor query Mono sends on hooking it (it waits up to 1 s for it). Mono
+                    // catches SIGINT before the handler is added and drops a Ctrl+C that comes
+                    // in between, so Ctrl+C is sent again while the host runs.
                     Assert.True(System.Threading.SpinWait.SpinUntil(() => CatchesSigint(p.Id), 30000), output.ToString());
                     p.StandardInput.Write("\x1b[1;1R");
                     p.StandardInput.Flush();
                     System.Threading.Thread.Sleep(300);
-                    p.StandardInput.Write("\x03");
-                    p.StandardInput.Flush();
-                    Assert.True(p.WaitForExit(15000), "Ctrl+C não encerrou o host:\n" + output);
+                    for (int i = 0; i < 5 && !p.HasExited; i++)
+                    {
+                        try { p.StandardInput.Write("\x03"); p.StandardInput.Flush(); } catch (IOException) { }
+                        p.WaitForExit(3000);
+                    }
+                    Assert.True(p.HasExited, "Ctrl+C não encerrou o host:\n" + output);
                     Assert.Equal(0, p.ExitCode);
                 }
                 finally { if (!p.HasExited) p.Kill(); }
