@@ -213,7 +213,7 @@ namespace TorleZa
             RunWebSocketLiveTest(server, sessTicket, authHdr);
             passed++;
 
-            // --- 11. v2.4.0: STRICT SERVER-SIDE LEASE VERIFICATION ---
+            // --- 11. STRICT SERVER-SIDE LEASE VERIFICATION ---
             ParsedAuthorityLease lease;
             Assert(LicenseGateService.VerifyAuthoritySignatureDual("v1|ACTIVE_FREE|1|freemium|selftest@vendor.example||testnonce123|2.4.0|2.4.1|0000000000000000000000000000000000000000000000000000000000000000|1|4102444800",
                 "YA+6JVx5shFbuhyIqNKSV0uXTjs5dKw0g76+l6ad5h0R11aVR7u3XTv1H+yKCy5kJtZIlsUt1QyZa4bi7MSnBmvNOMVimrAvCFdCp4dexA1Y2vnkjSVP+E9cTEFfYR/Ryf49FwlgmS+jLtf1W66tfm6XLEmDnwxmHyew6ERvjbUirhwaqmaAdpZeV8lanoRJADx7jHBMGiF7ToCzLbChx+n67axcdbFzSC//uvkZTYX+qTEv+Lg32SnrRNh4+9mvnIJVQMHU9OVycFFDhSz/JfRj0Dcjad0dfmip4IVCHmSKY88Ma68hqEGAxAroBzS6tnmhDqiqZ6oIrUOuyuAyMs=="), "Valid RSA-2048 authority signature rejected!");
